@@ -1,0 +1,18 @@
+using MimeBex.Core.Models;
+
+namespace MimeBex.Core.Abstractions;
+
+/// <summary>Самообновление лаунчера (ТЗ §15): проверка launcher.json, скачивание новой сборки
+/// в <c>update/</c>, проверка SHA-256 + подписи, бэкап, запуск MimeBex.Updater.</summary>
+public interface ISelfUpdateService
+{
+    /// <summary>Проверить: есть ли более новая версия лаунчера (или загрузить текущую конфигурацию).
+    /// Возвращает конфигурацию версии; если обновления нет — <see cref="LauncherVersion.Version"/>
+    /// совпадает с текущей.</summary>
+    Task<LauncherVersion> CheckAsync(CancellationToken cancellationToken);
+
+    /// <summary>Скачать и проверить обновление лаунчера. После успеха лаунчер должен завершиться
+    /// и дать Updater произвести замену. Исключение — если проверка не пройдена (старая версия
+    /// остаётся рабочей, ТЗ §15.6.8).</summary>
+    Task ApplyAsync(LauncherVersion version, IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+}

@@ -1,0 +1,30 @@
+using MimeBex.Core.Models;
+
+namespace MimeBex.Core.Abstractions;
+
+/// <summary>Обновление (ТЗ §9) и компоненты (§15.3): проверка, первоначальная установка.</summary>
+public interface IUpdateService
+{
+    /// <summary>
+    /// Install, repair, uninstall and pre-launch verification all work on files listed in
+    /// manifest.json.
+    /// </summary>
+    bool IsInstalled { get; }
+
+    /// <summary>Проверить версию клиента и требование версии самого лаунчера.</summary>
+    Task<UpdateStatus> CheckAsync(CancellationToken cancellationToken);
+
+    /// <summary>Первоначальная установка (папка доступна для записи); путь/ярлык — в state.</summary>
+    Task InstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+
+    /// <summary>Восстановить файлы игры по manifest.json (ТЗ §9.5). Возвращает отчёт.</summary>
+    Task<RepairReport> RepairAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+
+    /// <summary>Удалить игровые файлы (ярлык, лаунчер и настройки пользователя не удаляются, §9.6).
+    /// Лок-файлы регистрируются для перемещения при перезагрузке. Возвращает число отложенных файлов.</summary>
+    Task<long> UninstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+
+    /// <summary>Проверка целостности перед запуском (ТЗ §21.1.2, §21.6): выборочные файлы клиента
+    /// по манифесту. <see cref="PreLaunchCheck.Critical"/> — для поведения при mismatch.</summary>
+    Task<PreLaunchCheck> VerifyBeforeLaunchAsync(CancellationToken cancellationToken);
+}

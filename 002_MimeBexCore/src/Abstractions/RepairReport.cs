@@ -1,0 +1,10 @@
+namespace MimeBex.Core.Abstractions;
+
+/// <summary>Отчёт о восстановлении файлов игры (ТЗ §9.5).</summary>
+public sealed record RepairReport(
+    int Checked,
+    int Repaired,
+    int Missing,
+    int Unknown,
+    int Failed,
+    long DownloadedBytes);
