@@ -10,5 +10,5 @@ public interface IConfigProvider
     /// new value.
     /// </summary>
     LauncherConfig Current { get; }
-    Task<LauncherConfig> RefreshAsync(CancellationToken cancellationToken);
+    Task<LauncherConfig> RefreshAsync(CancellationToken cancellationToken = default);
 }

@@ -8,6 +8,6 @@ public interface IConnectionProbe
     /// <summary>
     /// True when host and port answer within the timeout; only a yes or no.
     /// </summary>
-    Task<bool> TestAsync(string host, int port, TimeSpan timeout, CancellationToken cancellationToken);
-    Task<ConnectionRoute> SelectAsync(ConnectionMode mode, CancellationToken cancellationToken);
+    Task<bool> TestAsync(string host, int port, TimeSpan timeout, CancellationToken cancellationToken = default);
+    Task<ConnectionRoute> SelectAsync(ConnectionMode mode, CancellationToken cancellationToken = default);
 }

@@ -8,5 +8,5 @@ public interface IFileDownloader
     /// The file must pass its SHA-256 check after writing, so a failed check leaves no final file.
     /// </summary>
     Task DownloadAsync(
-        DownloadRequest request, IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+        DownloadRequest request, IProgress<OperationProgress>? progress, CancellationToken cancellationToken);
 }

@@ -6,13 +6,12 @@ namespace MimeBex.Core.Abstractions;
 /// в <c>update/</c>, проверка SHA-256 + подписи, бэкап, запуск MimeBex.Updater.</summary>
 public interface ISelfUpdateService
 {
-    /// <summary>Проверить: есть ли более новая версия лаунчера (или загрузить текущую конфигурацию).
-    /// Возвращает конфигурацию версии; если обновления нет — <see cref="LauncherVersion.Version"/>
-    /// совпадает с текущей.</summary>
-    Task<LauncherVersion> CheckAsync(CancellationToken cancellationToken);
+    /// <summary>Проверить: есть ли более новая версия лаунчера. Возвращает конфигурацию новой
+    /// версии; если обновления нет — null.</summary>
+    Task<LauncherVersion?> CheckAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Скачать и проверить обновление лаунчера. После успеха лаунчер должен завершиться
     /// и дать Updater произвести замену. Исключение — если проверка не пройдена (старая версия
     /// остаётся рабочей, ТЗ §15.6.8).</summary>
-    Task ApplyAsync(LauncherVersion version, IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+    Task ApplyAsync(LauncherVersion version, IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 }

@@ -10,8 +10,8 @@ public interface ISettingsStore
     /// </summary>
     LauncherState State { get; }
 
-    Task<LauncherState> LoadAsync(CancellationToken cancellationToken);
+    Task<LauncherState> LoadAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Сохранить текущее состояние.</summary>
-    Task SaveAsync(CancellationToken cancellationToken);
+    Task SaveAsync(CancellationToken cancellationToken = default);
 }

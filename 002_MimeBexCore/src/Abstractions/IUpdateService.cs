@@ -12,19 +12,19 @@ public interface IUpdateService
     bool IsInstalled { get; }
 
     /// <summary>Проверить версию клиента и требование версии самого лаунчера.</summary>
-    Task<UpdateStatus> CheckAsync(CancellationToken cancellationToken);
+    Task<UpdateStatus> CheckAsync(CancellationToken cancellationToken = default);
 
     /// <summary>Первоначальная установка (папка доступна для записи); путь/ярлык — в state.</summary>
-    Task InstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+    Task InstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
     /// <summary>Восстановить файлы игры по manifest.json (ТЗ §9.5). Возвращает отчёт.</summary>
-    Task<RepairReport> RepairAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+    Task<RepairReport> RepairAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
     /// <summary>Удалить игровые файлы (ярлык, лаунчер и настройки пользователя не удаляются, §9.6).
     /// Лок-файлы регистрируются для перемещения при перезагрузке. Возвращает число отложенных файлов.</summary>
-    Task<long> UninstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken);
+    Task<long> UninstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
     /// <summary>Проверка целостности перед запуском (ТЗ §21.1.2, §21.6): выборочные файлы клиента
     /// по манифесту. <see cref="PreLaunchCheck.Critical"/> — для поведения при mismatch.</summary>
-    Task<PreLaunchCheck> VerifyBeforeLaunchAsync(CancellationToken cancellationToken);
+    Task<PreLaunchCheck> VerifyBeforeLaunchAsync(CancellationToken cancellationToken = default);
 }

@@ -1,0 +1,3 @@
+using MimeBex.Updater;
+
+return LauncherUpdater.Run(args);

@@ -1,0 +1,92 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using MimeBex.Core;
+using MimeBex.Core.Models;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MimeBex.Tests;
+
+/// <summary>An HTTP listener of the tests' own on 127.0.0.1, serving files from memory with range requests.</summary>
+public sealed class TestServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public TestServer()
+    {
+        BaseUrl = $"http://127.0.0.1:{FreePort()}/";
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    public string BaseUrl { get; }
+    public Dictionary<string, byte[]> Files { get; } = [];
+    public long? LastRangeStart { get; private set; }
+
+    /// <summary>The data folder of every test is a temporary one, never the user's own.</summary>
+    [ModuleInitializer]
+    internal static void UseTemporaryDataFolder() =>
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("mimebex-tests").FullName);
+
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public void Json(string path, object value) => Files[path] = JsonSerializer.SerializeToUtf8Bytes(value, JsonDefaults.Options);
+
+    /// <summary>Serves the client files under client/ and their manifest.json; .exe files are critical.</summary>
+    public void Client(string version, Dictionary<string, string> files)
+    {
+        var manifest = new Manifest { Version = version };
+        foreach (var (path, text) in files)
+        {
+            var bytes = Files["client/" + path] = System.Text.Encoding.UTF8.GetBytes(text);
+            manifest.Files.Add(new ManifestFile { Path = path, Size = bytes.Length, Sha256 = Hash(bytes), Critical = path.EndsWith(".exe") });
+        }
+        Json("manifest.json", manifest);
+        Json("client.json", new ClientVersion { Version = version, RequiredLauncherVersion = AppInfo.Version.ToString() });
+    }
+
+    public static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (HttpListenerException) { return; }
+            catch (ObjectDisposedException) { return; }
+            var response = context.Response;
+            if (!Files.TryGetValue(context.Request.Url!.AbsolutePath.TrimStart('/'), out var body))
+            {
+                response.StatusCode = 404;
+                response.Close();
+                continue;
+            }
+            long start = 0;
+            var range = context.Request.Headers["Range"];
+            if (range is not null && range.StartsWith("bytes="))
+            {
+                LastRangeStart = start = long.Parse(range[6..].TrimEnd('-'));
+                response.StatusCode = 206;
+                response.AddHeader("Content-Range", $"bytes {start}-{body.Length - 1}/{body.Length}");
+            }
+            response.ContentLength64 = body.Length - start;
+            try { await response.OutputStream.WriteAsync(body.AsMemory((int)start)); }
+            catch (HttpListenerException) { }
+            response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}
