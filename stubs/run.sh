@@ -16,6 +16,8 @@ fi
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a "$0" "$@"; fi
 
 bash "$stubs/pack-wireguard.sh"
+# A large client file, made here rather than kept in git, lets an install be watched and cancelled.
+[ -f "$stubs/content/client/data/world.bin" ] || head -c 33554432 /dev/urandom > "$stubs/content/client/data/world.bin"
 dotnet build "$stubs/../001_MimeBexUIViewModels/MimeBex.UI.csproj" -v q
 dotnet build "$stubs/server/StubServer.csproj" -v q
 dotnet run --no-build --project "$stubs/server" -- "$stubs/content" &

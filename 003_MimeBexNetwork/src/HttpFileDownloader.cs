@@ -30,17 +30,19 @@ public sealed class HttpFileDownloader(HttpClient http, ILogger<HttpFileDownload
         if (offset < request.Size || request.Size == 0)
             offset = await FetchAsync(request, part, offset, progress, cancellationToken).ConfigureAwait(false);
 
+        long length;
+        string hash;
         await using (var stream = File.OpenRead(part))
         {
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
-            if (stream.Length != request.Size || !hash.Equals(request.Sha256, StringComparison.OrdinalIgnoreCase))
-            {
-                stream.Close();
-                File.Delete(part);
-                logger.LogWarning("{Label}: размер {Length} / SHA-256 {Hash} не совпали с ожидаемыми {Size} / {Expected}",
-                    request.Label, stream.Length, hash, request.Size, request.Sha256);
-                throw new InvalidDataException($"Файл {request.Label} скачался с ошибкой: контрольная сумма не совпала. Попробуйте ещё раз.");
-            }
+            length = stream.Length;
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
+        }
+        if (length != request.Size || !hash.Equals(request.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(part);
+            logger.LogWarning("{Label}: размер {Length} / SHA-256 {Hash} не совпали с ожидаемыми {Size} / {Expected}",
+                request.Label, length, hash, request.Size, request.Sha256);
+            throw new InvalidDataException($"Файл {request.Label} скачался с ошибкой: контрольная сумма не совпала. Попробуйте ещё раз.");
         }
 
         File.Move(part, target, overwrite: true);

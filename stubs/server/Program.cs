@@ -12,6 +12,7 @@ using Microsoft.Extensions.FileProviders;
 var content = Path.GetFullPath(args.Length > 0 ? args[0] : "content");
 var builder = WebApplication.CreateBuilder();
 builder.WebHost.UseUrls("http://127.0.0.1:5080");
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 
 JsonNode Read(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(content, name)))!;
@@ -81,6 +82,13 @@ app.MapPost("/api/tunnel/register", (RegisterRequest request) =>
     });
 });
 
+// Client files go out at about 4 MB/s, as from a distant server, so that an install can be
+// watched and cancelled.
+app.Use(async (context, next) =>
+{
+    if (context.Request.Path.StartsWithSegments("/client")) context.Response.Body = new SlowStream(context.Response.Body);
+    await next();
+});
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(content), ServeUnknownFileTypes = true });
 
 // The game server: both ports accept a connection and close it.
@@ -109,3 +117,31 @@ static string Wg(string command, string? input)
 }
 
 record RegisterRequest(string? PublicKey);
+
+sealed class SlowStream(Stream inner) : Stream
+{
+    private const int Chunk = 65536;
+
+    public override async ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default)
+    {
+        for (var i = 0; i < buffer.Length; i += Chunk)
+        {
+            await inner.WriteAsync(buffer[i..Math.Min(i + Chunk, buffer.Length)], cancellationToken);
+            await Task.Delay(16, cancellationToken);
+        }
+    }
+
+    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) =>
+        WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
+    public override void Write(byte[] buffer, int offset, int count) => WriteAsync(buffer, offset, count).GetAwaiter().GetResult();
+    public override Task FlushAsync(CancellationToken cancellationToken) => inner.FlushAsync(cancellationToken);
+    public override void Flush() => inner.Flush();
+    public override bool CanRead => false;
+    public override bool CanSeek => false;
+    public override bool CanWrite => true;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+}

@@ -4,7 +4,9 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using MimeBex.Core;
+using MimeBex.Core.Abstractions;
 using MimeBex.Core.Models;
+using MimeBex.Network;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -26,6 +28,26 @@ public sealed class TestServer : IDisposable
     public string BaseUrl { get; }
     public Dictionary<string, byte[]> Files { get; } = [];
     public long? LastRangeStart { get; private set; }
+
+    /// <summary>A pause after every 64 KB sent, so that a download can be cancelled midway.</summary>
+    public TimeSpan Throttle { get; set; }
+
+    /// <summary>A launcher.config.json that points at this server.</summary>
+    public string LocalConfigFile()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("mimebex-config").FullName, "launcher.config.json");
+        File.WriteAllText(file, JsonSerializer.Serialize(new LauncherConfig { UpdateBaseUrl = BaseUrl }, JsonDefaults.Options));
+        return file;
+    }
+
+    /// <summary>Serves the config as launcher.json and returns the provider refreshed from it.</summary>
+    public async Task<IConfigProvider> ConfigAsync(LauncherConfig served)
+    {
+        Json("launcher.json", served);
+        IConfigProvider provider = new ServerConfigProvider(new HttpMetadataClient(new HttpClient()), LocalConfigFile());
+        await provider.RefreshAsync();
+        return provider;
+    }
 
     /// <summary>The data folder of every test is a temporary one, never the user's own.</summary>
     [ModuleInitializer]
@@ -82,7 +104,14 @@ public sealed class TestServer : IDisposable
                 response.AddHeader("Content-Range", $"bytes {start}-{body.Length - 1}/{body.Length}");
             }
             response.ContentLength64 = body.Length - start;
-            try { await response.OutputStream.WriteAsync(body.AsMemory((int)start)); }
+            try
+            {
+                for (var at = (int)start; at < body.Length; at += 65536)
+                {
+                    await response.OutputStream.WriteAsync(body.AsMemory(at, Math.Min(65536, body.Length - at)));
+                    await Task.Delay(Throttle);
+                }
+            }
             catch (HttpListenerException) { }
             response.Close();
         }
