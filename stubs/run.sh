@@ -1,7 +1,7 @@
 #!/bin/bash
-# Starts the MimeBex launcher with its stand-ins: installs what they need, packs the WireGuard
-# stand-ins, starts the stand-in server, and runs the launcher from a copy in stubs/work with
-# stubs/bin first on PATH. Under xvfb-run when DISPLAY is unset. The server stops when the
+# Starts the MimeBex launcher with its stand-ins: installs what they need (the folder picker takes
+# GTK), packs the WireGuard stand-ins, starts the stand-in server, and runs the launcher from a
+# copy in stubs/work with stubs/bin first on PATH. Under xvfb-run when DISPLAY is unset. The server stops when the
 # launcher has ended, also after a self-update has restarted it.
 set -e
 stubs="$(cd "$(dirname "$0")" && pwd)"
@@ -9,6 +9,8 @@ need=()
 command -v wg >/dev/null || need+=(wireguard-tools)
 command -v zip >/dev/null || need+=(zip)
 command -v curl >/dev/null || need+=(curl)
+# The folder picker is GTK's.
+ldconfig -p | grep -q libgtk-3.so.0 || need+=(libgtk-3-0)
 [ -n "$DISPLAY" ] || command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"

@@ -112,7 +112,7 @@ public sealed class TestServer : IDisposable
                     await Task.Delay(Throttle);
                 }
             }
-            catch (HttpListenerException) { }
+            catch (Exception) { }
             response.Close();
         }
     }
