@@ -1,7 +1,7 @@
 // Stand-in for the servers the MimeBex launcher talks to: the update server (launcher.json,
 // client.json, news.json, a computed manifest.json and the files under the content folder, with
 // HTTP range requests), the tunnel registration API and the game server's two TCP ports.
-// Usage: dotnet run --project stubs/server -- CONTENT_FOLDER
+// Usage: dotnet run --project stubs/server -- FULL_PATH_OF_THE_CONTENT_FOLDER (stubs/run.sh starts it).
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
