@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -93,11 +92,8 @@ public sealed class MainViewModelTests : IDisposable
     {
         var big = new byte[2_000_000];
         Random.Shared.NextBytes(big);
-        _server.Client("1.0", new() { ["main.exe"] = "#!/bin/sh\n" });
         _server.Files["client/big.bin"] = big;
-        var manifest = JsonNode.Parse(_server.Files["manifest.json"])!;
-        manifest["files"]!.AsArray().Add(JsonSerializer.SerializeToNode(new ManifestFile { Path = "big.bin", Size = big.Length, Sha256 = TestServer.Hash(big) }, JsonDefaults.Options));
-        _server.Files["manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(manifest);
+        _server.Client("1.0", []);
         _server.Throttle = TimeSpan.FromMilliseconds(30);
         await _vm.InitializeAsync();
         var cancelled = false;

@@ -65,13 +65,18 @@ public sealed class TestServer : IDisposable
 
     public void Json(string path, object value) => Files[path] = JsonSerializer.SerializeToUtf8Bytes(value, JsonDefaults.Options);
 
-    /// <summary>Serves the client files under client/ and their manifest.json; .exe files are critical.</summary>
+    /// <summary>
+    /// Serves the client files under client/ and a manifest.json of every file there, those set
+    /// before included; .exe files are critical.
+    /// </summary>
     public void Client(string version, Dictionary<string, string> files)
     {
-        var manifest = new Manifest { Version = version };
         foreach (var (path, text) in files)
+            Files["client/" + path] = System.Text.Encoding.UTF8.GetBytes(text);
+        var manifest = new Manifest { Version = version };
+        foreach (var (key, bytes) in Files.Where(f => f.Key.StartsWith("client/")))
         {
-            var bytes = Files["client/" + path] = System.Text.Encoding.UTF8.GetBytes(text);
+            var path = key["client/".Length..];
             manifest.Files.Add(new ManifestFile { Path = path, Size = bytes.Length, Sha256 = Hash(bytes), Critical = path.EndsWith(".exe") });
         }
         Json("manifest.json", manifest);
