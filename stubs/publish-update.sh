@@ -5,7 +5,7 @@ set -e
 version="${1:-1.0.1}"
 stubs="$(cd "$(dirname "$0")" && pwd)"
 out="$(mktemp -d)"
-dotnet publish "$stubs/../001_MimeBexUIViewModels/MimeBex.UI.csproj" -c Release -p:Version="$version" -o "$out" -v q
+dotnet publish "$stubs/../src/MimeBex.UI/MimeBex.UI.csproj" -c Release -p:Version="$version" -o "$out" -v q
 mkdir -p "$stubs/content/launcher"
 rm -f "$stubs/content/launcher/MimeBex-$version.zip"
 (cd "$out" && zip -qr "$stubs/content/launcher/MimeBex-$version.zip" .)

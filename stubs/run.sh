@@ -20,7 +20,7 @@ if [ -z "$DISPLAY" ]; then exec xvfb-run -a "$0" "$@"; fi
 bash "$stubs/pack-wireguard.sh"
 # A large client file, made here rather than kept in git, lets an install be watched and cancelled.
 [ -f "$stubs/content/client/data/world.bin" ] || head -c 33554432 /dev/urandom > "$stubs/content/client/data/world.bin"
-dotnet build "$stubs/../001_MimeBexUIViewModels/MimeBex.UI.csproj" -v q
+dotnet build "$stubs/../src/MimeBex.UI/MimeBex.UI.csproj" -v q
 dotnet build "$stubs/server/StubServer.csproj" -v q
 dotnet run --no-build --project "$stubs/server" -- "$stubs/content" &
 server=$!
@@ -29,7 +29,7 @@ until curl -sf http://127.0.0.1:5080/client.json >/dev/null; do sleep 1; done
 
 work="$stubs/work"
 mkdir -p "$work/launcher"
-cp -r "$stubs/../001_MimeBexUIViewModels/bin/Debug/net10.0/." "$work/launcher/"
+cp -r "$stubs/../src/MimeBex.UI/bin/Debug/net10.0/." "$work/launcher/"
 export PATH="$stubs/bin:$PATH"
 cd "$work"
 "$work/launcher/MimeBex.UI" "$@" || true
