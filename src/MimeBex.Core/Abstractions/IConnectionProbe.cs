@@ -2,7 +2,7 @@ using MimeBex.Core.Models;
 
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Пробы связности и выбор маршрута (direct / tunnel / auto — по ТЗ §5.3a e).</summary>
+/// <summary>Пробы связности и выбор маршрута (direct / tunnel / auto).</summary>
 public interface IConnectionProbe
 {
     /// <summary>

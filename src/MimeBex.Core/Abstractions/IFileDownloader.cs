@@ -1,7 +1,7 @@
 namespace MimeBex.Core.Abstractions;
 
 /// <summary>Загрузчик одного файла с проверкой целостности (SHA-256), resume и атомарной записью
-/// (.part → rename). Окончательный контроль — SHA-256 после записи (ТЗ §15.8, §16.10).</summary>
+/// (.part → rename). Окончательный контроль — SHA-256 после записи.</summary>
 public interface IFileDownloader
 {
     /// <summary>

@@ -2,7 +2,7 @@ using MimeBex.Core.Models;
 
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Запуск клиента и мульти-клиент (ТЗ §7.3). Реализация — только в MimeBex.Client.</summary>
+/// <summary>Запуск клиента и мульти-клиент. Реализация — только в MimeBex.Client.</summary>
 public interface IGameLauncher
 {
     /// <summary>

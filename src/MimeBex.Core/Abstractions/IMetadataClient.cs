@@ -3,7 +3,7 @@ using MimeBex.Core.Models;
 namespace MimeBex.Core.Abstractions;
 
 /// <summary>Загрузка метаданных обновлений с сервера: launcher.json, client.json, manifest.json,
-/// news.json (ТЗ §13.4, §16.12).</summary>
+/// news.json.</summary>
 public interface IMetadataClient
 {
     /// <summary>

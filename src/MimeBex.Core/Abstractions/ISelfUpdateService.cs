@@ -2,7 +2,7 @@ using MimeBex.Core.Models;
 
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Самообновление лаунчера (ТЗ §15): проверка launcher.json, скачивание новой сборки
+/// <summary>Самообновление лаунчера: проверка launcher.json, скачивание новой сборки
 /// в <c>update/</c>, проверка SHA-256 + подписи, бэкап, запуск MimeBex.Updater.</summary>
 public interface ISelfUpdateService
 {
@@ -12,6 +12,6 @@ public interface ISelfUpdateService
 
     /// <summary>Скачать и проверить обновление лаунчера. После успеха лаунчер должен завершиться
     /// и дать Updater произвести замену. Исключение — если проверка не пройдена (старая версия
-    /// остаётся рабочей, ТЗ §15.6.8).</summary>
+    /// остаётся рабочей).</summary>
     Task ApplyAsync(LauncherVersion version, IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 }

@@ -2,7 +2,7 @@ using MimeBex.Core.Models;
 
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Хранилище настроек лаунчера (ТЗ §10.3).</summary>
+/// <summary>Хранилище настроек лаунчера.</summary>
 public interface ISettingsStore
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Управление интегрированным туннелем Amnezia WG (ТЗ §6.2-6.4).</summary>
+/// <summary>Управление интегрированным туннелем WireGuard.</summary>
 public interface ITunnelService
 {
     /// <summary>

@@ -2,7 +2,7 @@ using MimeBex.Core.Models;
 
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Обновление (ТЗ §9) и компоненты (§15.3): проверка, первоначальная установка.</summary>
+/// <summary>Обновление и компоненты: проверка, первоначальная установка.</summary>
 public interface IUpdateService
 {
     /// <summary>
@@ -17,14 +17,14 @@ public interface IUpdateService
     /// <summary>Первоначальная установка (папка доступна для записи); путь/ярлык — в state.</summary>
     Task InstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
-    /// <summary>Восстановить файлы игры по manifest.json (ТЗ §9.5). Возвращает отчёт.</summary>
+    /// <summary>Восстановить файлы игры по manifest.json. Возвращает отчёт.</summary>
     Task<RepairReport> RepairAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
-    /// <summary>Удалить игровые файлы (ярлык, лаунчер и настройки пользователя не удаляются, §9.6).
+    /// <summary>Удалить игровые файлы (ярлык, лаунчер и настройки пользователя не удаляются).
     /// Лок-файлы регистрируются для перемещения при перезагрузке. Возвращает число отложенных файлов.</summary>
     Task<long> UninstallAsync(IProgress<OperationProgress> progress, CancellationToken cancellationToken = default);
 
-    /// <summary>Проверка целостности перед запуском (ТЗ §21.1.2, §21.6): выборочные файлы клиента
+    /// <summary>Проверка целостности перед запуском: выборочные файлы клиента
     /// по манифесту. <see cref="PreLaunchCheck.Critical"/> — для поведения при mismatch.</summary>
     Task<PreLaunchCheck> VerifyBeforeLaunchAsync(CancellationToken cancellationToken = default);
 }

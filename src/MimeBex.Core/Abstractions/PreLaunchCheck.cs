@@ -1,7 +1,7 @@
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Результат проверки перед запуском (ТЗ §21.1.2, §21.6). <see cref="Critical"/> — запуск
-/// блокируется (ТЗ §16.11).</summary>
+/// <summary>Результат проверки перед запуском. <see cref="Critical"/> — запуск
+/// блокируется.</summary>
 public sealed record PreLaunchCheck(
     bool Ok,
     int Checked,

@@ -1,6 +1,6 @@
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Отчёт о восстановлении файлов игры (ТЗ §9.5).</summary>
+/// <summary>Отчёт о восстановлении файлов игры.</summary>
 public sealed record RepairReport(
     int Checked,
     int Repaired,

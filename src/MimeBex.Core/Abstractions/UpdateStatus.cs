@@ -1,6 +1,6 @@
 namespace MimeBex.Core.Abstractions;
 
-/// <summary>Статус обновления клиента (ТЗ §9.3): версия manifest, требование лаунчера
+/// <summary>Статус обновления клиента: версия manifest, требование лаунчера
 /// (<see cref="RequiredLauncherVersion"/>).</summary>
 public sealed record UpdateStatus(
     bool IsInstalled,

@@ -1,6 +1,6 @@
 namespace MimeBex.Core.Models;
 
-/// <summary>Режим подключения к игровому серверу (ТЗ §5.3a, §22.14).</summary>
+/// <summary>Режим подключения к игровому серверу.</summary>
 public enum ConnectionMode
 {
     /// <summary>
