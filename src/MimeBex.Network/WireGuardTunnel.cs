@@ -26,14 +26,14 @@ public sealed class WireGuardTunnel : ITunnelService
     private readonly ILogger<WireGuardTunnel> _logger;
 
     /// <summary>
-    /// ServiceName below is derived from this value, so renaming the tunnel means changing both.
+    /// ServiceName below is derived from this value.
     /// </summary>
     private const string TunnelName = "mu-jalneto";
 
     /// <summary>
-    /// The service name WireGuard gives a tunnel called <c>mu-jalneto</c>.
+    /// The service name WireGuard gives a tunnel called <see cref="TunnelName"/>.
     /// </summary>
-    private const string ServiceName = "WireGuardTunnel$mu-jalneto";
+    private const string ServiceName = "WireGuardTunnel$" + TunnelName;
 
     public WireGuardTunnel(
         HttpClient http,
