@@ -669,8 +669,8 @@ public sealed class MainViewModel : ObservableObject
         // Saving settings stores the trimmed path even if it is empty. Only
         // PersistInstallPathAsync skips blanks.
         state.InstallPath = InstallPath.Trim();
-        // The index is clamped to the three defined modes; for example, 5 is stored as 2.
-        state.ConnectionMode = (ConnectionMode)Math.Clamp(ConnectionModeIndex, 0, 2);
+        // The index is clamped to the three defined modes; for example, 5 is stored as Tunnel.
+        state.ConnectionMode = (ConnectionMode)Math.Clamp(ConnectionModeIndex, (int)ConnectionMode.Auto, (int)ConnectionMode.Tunnel);
         state.ResolutionIndex = ResolutionIndex;
         state.WindowMode = WindowMode;
         state.Borderless = Borderless;
