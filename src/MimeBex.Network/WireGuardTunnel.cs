@@ -239,11 +239,9 @@ public sealed class WireGuardTunnel : ITunnelService
             .AppendLine($"PersistentKeepalive = {profile.Keepalive}")
             .ToString();
 
-        var configFile = LauncherPaths.TunnelConfigFile;
-
         LauncherPaths.EnsureCreated();
 
-        await File.WriteAllTextAsync(configFile, config, cancellationToken).ConfigureAwait(false);
+        await File.WriteAllTextAsync(LauncherPaths.TunnelConfigFile, config, cancellationToken).ConfigureAwait(false);
 
         // Remove any existing service first, quietly, in case a previous launch left one behind.
         await RunAsync(WireGuardExe, ["/uninstalltunnelservice", TunnelName], null, cancellationToken)
@@ -251,7 +249,7 @@ public sealed class WireGuardTunnel : ITunnelService
 
         var (code, output) = await RunAsync(
             WireGuardExe,
-            ["/installtunnelservice", configFile],
+            ["/installtunnelservice", LauncherPaths.TunnelConfigFile],
             null,
             cancellationToken).ConfigureAwait(false);
 

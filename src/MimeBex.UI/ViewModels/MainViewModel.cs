@@ -266,8 +266,8 @@ public sealed class MainViewModel : ObservableObject
         }
 
         // Shutdown is requested only when the update finished without cancellation or error.
-        var ok = await RunOperationAsync(token => _selfUpdate.ApplyAsync(update, _progress, token), "Обновление лаунчера");
-        if (ok) RequestShutdown?.Invoke();
+        if (await RunOperationAsync(token => _selfUpdate.ApplyAsync(update, _progress, token), "Обновление лаунчера"))
+            RequestShutdown?.Invoke();
     }
 
     public event Action? RequestShutdown;
@@ -324,8 +324,7 @@ public sealed class MainViewModel : ObservableObject
             var drive = Path.GetPathRoot(Path.GetFullPath(InstallPath));
             if (!string.IsNullOrEmpty(drive))
             {
-                var info = new DriveInfo(drive);
-                FreeSpaceText = OperationProgress.FormatSize(info.AvailableFreeSpace);
+                FreeSpaceText = OperationProgress.FormatSize(new DriveInfo(drive).AvailableFreeSpace);
             }
         }
         catch (Exception ex)
